@@ -1,0 +1,34 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace DalriNex.MiveRen.JobCode.Models.Users.User.Me;
+
+/// <summary>
+/// Represents the data transfer object for updating a user.
+/// </summary>
+public class Update
+{
+    /// <summary>
+    /// Gets or sets the email address of the user.
+    /// </summary>
+    [EvoEmailAddress]
+    public string? Email { get; set; }
+
+    /// <summary>
+    /// Gets or sets the password of the user.
+    /// </summary>
+    [EvoPassword(8, minusLettersCount: 1, majusLettersCount: 1, numberCount: 1, specialCharCount: 1, allowNull: true)]
+    public string? Password { get; set; }
+
+    /// <summary>
+    /// Gets or sets the first name of the user.
+    /// </summary>
+    [Required]
+    public string? FirstName { get; set; }
+
+    /// <summary>
+    /// Gets or sets the last name of the user.
+    /// </summary>
+    [Required]
+    public string? LastName { get; set; }
+
+}

@@ -1,0 +1,221 @@
+using Microsoft.EntityFrameworkCore;
+using DalriNex.MiveRen.Context;
+using DalriNex.MiveRen.Context.Communication.Email;
+using DalriNex.MiveRen.JobCode.Dependancies;
+
+namespace DalriNex.MiveRen.JobCode.Services.Emails
+{
+    public class EmailWorker : BackgroundService
+    {
+        private readonly ILogger<EmailWorker> _logger;
+
+        private IServiceProvider _services;
+        public static string Version = "0.1.1";
+
+        public EmailWorker(ILogger<EmailWorker> logger, IServiceProvider services)
+        {
+            _logger = logger;
+            _services = services;
+        }
+
+        protected override async Task ExecuteAsync(CancellationToken stoppingToken)
+        {
+            while (!stoppingToken.IsCancellationRequested)
+            {
+                _logger.LogInformation("MailWorker v{VERSION} running at: {time}", Version, DateTimeOffset.Now);
+
+                using (var scope = _services.CreateScope())
+                {
+                    var _dbContext =
+                        scope.ServiceProvider.GetRequiredService<EvoDbContext>();
+                    var EmailSettingsProvider = 
+                        scope.ServiceProvider.GetRequiredService<EmailSettingsProvider>();
+                    Sender sending = new Sender(EmailSettingsProvider, _dbContext, _logger);
+                    await sending.RunTask();
+                }
+
+                // log time, then wait 60
+                await Task.Delay(1000 * 60, stoppingToken);
+            }
+        }
+    }
+
+    public class Sender
+    {
+        private EvoDbContext _dbContext;
+        private ILogger<EmailWorker> _logger;
+        private bool sendBySMTP;
+        private EmailSettingsProvider _emailSettingsProvider;
+
+        public Sender(EmailSettingsProvider EmailSettingsProvider, EvoDbContext dbContext, ILogger<EmailWorker> logger)
+        {
+            _logger = logger;
+            _dbContext = dbContext;
+            _emailSettingsProvider = EmailSettingsProvider;
+            sendBySMTP = EmailSettingsProvider.GetEmailSetting<bool>("SendBySMTP");
+            var ApiKey = EmailSettingsProvider.GetEmailSetting<string>("ApiProvider_API_Key");
+            if (!sendBySMTP && string.IsNullOrWhiteSpace(ApiKey))
+            {// if there is no api key, then fallback to smtp
+                _logger.LogInformation("🔑No API Key found for Brevo, swithing to SMTP");
+                sendBySMTP = true;
+            }
+        }
+
+        public Task RunTask()
+        {
+            return Task.Run(async () =>
+            {
+                await Execute();
+            });
+        }
+
+        public async Task<bool> Execute()
+        {
+            _logger.LogInformation($"Execution at {DateTime.Now}");
+
+            try
+            {
+
+                var toProcess = _dbContext.Emails.Include(t => t.Attachments).Include(t => t.Recipients).ThenInclude(r => r.UserAssociated).Where(t => !t.Draft && !t.Sent).ToList();
+
+                if (toProcess == null || toProcess.Count() == 0)
+                {
+                    _logger.LogInformation("No mail to send");
+                    return true;
+                }
+                foreach (var mail in toProcess)
+                {
+                    if (await PrepareMail(mail))
+                    {
+                        mail.Sent = true;
+                        mail.SendOn = mail.ModifiedAt = DateTime.Now;
+                        mail.ModifiedBy = 0;
+                        mail.Error = false;
+                        mail.ErrorOn = null;
+                        _logger.LogInformation("Mail sent");
+                    }
+                    else
+                    {
+                        mail.Sent = false;
+                        mail.SendOn = null;
+                        mail.ModifiedBy = 0;
+                        mail.Error = true;
+                        mail.ErrorOn = mail.ModifiedAt = DateTime.Now;
+
+                        _logger.LogError("Mail not sent");
+                    }
+                    _dbContext.SaveChanges(0);
+
+                }
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError("Service Send mail for " + AppInfos.Instance.Name + " crash\r\n" + ex.ToString());
+            }
+            return false;
+        }
+
+        private async Task<bool> PrepareMail(Email mail)
+        {
+            if (mail.Recipients != null && mail.Recipients.Count > 0)
+            {
+                var sujet = mail.Subject;
+                var attachments = GetAttachedFiles(mail.Id, out var size);
+
+                var message = (mail.Body ?? "");
+
+                var ApiProvider = _emailSettingsProvider.GetEmailSetting<string>(DataDefs.EmailSettingCode.ApiProvider_Name);
+                IEmail_Sender senderProvider;
+                if (sendBySMTP)
+                {
+                    senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
+                }
+                else if (string.IsNullOrEmpty(ApiProvider))
+                {
+                    _logger.LogError("No api provider found or missing. Switching to SMTP");
+                    senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
+                }
+                else
+                {
+                    var type = typeof(IEmail_Sender).Assembly.DefinedTypes.FirstOrDefault(t =>
+                        t.IsAssignableTo(typeof(IEmail_Sender))
+                        && ApiProvider != null && t.Name.StartsWith(ApiProvider, StringComparison.OrdinalIgnoreCase));
+
+                    if (type == null)
+                    {
+                        _logger.LogError("No api sender found for " + ApiProvider + ". Switching to SMTP");
+                        senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
+                    }
+                    else
+                    {
+                        senderProvider = (IEmail_Sender)type.GetConstructors().First().Invoke([_logger]);
+                    }
+                }
+
+                foreach (var recipient in mail.Recipients)
+                {
+                    try
+                    {
+                        var r = await senderProvider.SendEmailAsync(recipient.To, sujet, message, recipient.Cc, recipient.Bcc, attachments, mail.ReplyTo);
+
+                        if (string.IsNullOrEmpty(r))
+                        {
+                            recipient.Sent = true;
+                            recipient.SendDate = DateTime.Now;
+                            recipient.Error = false;
+                            recipient.ErrorDate = null;
+                        }
+                        else
+                        {
+                            recipient.Sent = false;
+                            recipient.SendDate = null;
+                            recipient.Error = true;
+                            recipient.ErrorDate = DateTime.Now;
+                        }
+                    }
+                    catch (Exception ex)
+                    {// Something went wrong with sending the mail
+
+                        _logger.LogError("Mail not sent for " + AppInfos.Instance.Name + " : " + ex+
+                            " | recipient : "+recipient.UserAssociated.Id + "|" + recipient.To + "|" + ex.Message);
+                        return false;
+                    }
+                    _dbContext.SaveChanges(0);
+                }
+                
+                return true;
+            }
+
+            return false;
+        }
+
+        private List<string> GetAttachedFiles(long idServiceMail, out int size)
+        {
+            size = 0;
+            var files = new List<string>();
+
+
+            var s = _dbContext.Emails.Include(t => t.Attachments).Include(t => t.Recipients).First(t => t.Id == idServiceMail)
+                .Attachments;
+            if (s == null)
+            {
+                s = new List<EmailAttachment>();
+            }
+
+            var UploadDir = _emailSettingsProvider.GetEmailSetting<string>("ApiProvider_API_Key");
+            UploadDir += idServiceMail;
+            foreach (var f in s)
+            {
+                {
+                    files.Add(UploadDir + "/" + f.File);
+                    size += f.Size;
+                }
+            }
+
+            return files;
+        }
+
+    }
+}
