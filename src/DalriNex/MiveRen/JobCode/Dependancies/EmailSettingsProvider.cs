@@ -1,9 +1,7 @@
 using DalriNex.MiveRen.Context;
 using DalriNex.MiveRen.Context.Communication.Email;
 using DalriNex.MiveRen.Context.DataDefs;
-using DalriNex.MiveRen.Context.DataRefs;
 using DalriNex.MiveRen.Context.Webhooks;
-using DalriNex.MiveRen.Dependancies.Passwords;
 using DalriNex.MiveRen.JobCode.Dependancies;
 using DalriNex.MiveRen.JobCode.Models.Users.User;
 using Microsoft.EntityFrameworkCore;
@@ -12,7 +10,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Security.Authentication;
-using DalriNex.MiveRen.Context.Logging;
 using Microsoft.Extensions.Logging;
 
 namespace DalriNex.MiveRen.JobCode.Dependancies

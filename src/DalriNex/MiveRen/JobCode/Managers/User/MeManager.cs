@@ -53,7 +53,7 @@ public class MeManager
 
 
 
-    public virtual void UpdateMe(Update data, long currentUserId)
+    public virtual void UpdateMe(Models.Users.User.Me.Update data, long currentUserId)
     {
         var errors = _modelValidator.Validate(data);
         if (errors.Count() > 0)

@@ -6,11 +6,12 @@ using DalriNex.MiveRen.Context.Users;
 using DalriNex.MiveRen.Context.Webhooks;
 using DalriNex.MiveRen.JobCode.Dependancies;
 using DalriNex.MiveRen.JobCode.Dependancies.ModelValidator;
-using DalriNex.MiveRen.JobCode.Dependancies.QueryableEx;
+using static DalriNex.MiveRen.JobCode.Dependancies.QueryableEx;
 using DalriNex.MiveRen.JobCode.Models.MetaData;
 using DalriNex.MiveRen.JobCode.Models.Users;
 using System.Reflection;
 using Role = DalriNex.MiveRen.Context.Users.Role;
+using Grant = DalriNex.MiveRen.Context.Users.Grant;
 using RoleDefs = DalriNex.MiveRen.Context.DataDefs.Role;
 
 namespace DalriNex.MiveRen.JobCode.Managers.User

@@ -126,7 +126,7 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
 
                 var message = (mail.Body ?? "");
 
-                var ApiProvider = _emailSettingsProvider.GetEmailSetting<string>(DataDefs.EmailSettingCode.ApiProvider_Name);
+                var ApiProvider = _emailSettingsProvider.GetEmailSetting<string>(Context.DataDefs.EmailSettingCode.ApiProvider_Name);
                 IEmail_Sender senderProvider;
                 if (sendBySMTP)
                 {

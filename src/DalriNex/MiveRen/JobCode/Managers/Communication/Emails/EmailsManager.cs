@@ -14,6 +14,7 @@ using System.Web;
 
 namespace DalriNex.MiveRen.JobCode.Managers.Communication.Emails
 {
+	using User = DalriNex.MiveRen.Context.Users.User;
 	/// <summary>
 	/// Builds templated notification e-mails and stores them as unsent Email rows. Actual delivery
 	/// is left to subscribers of EmailRegisterHandler or to whatever later reads the rows.

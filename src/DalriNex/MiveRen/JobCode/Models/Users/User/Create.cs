@@ -37,7 +37,7 @@ public class Create
     /// <summary>
     /// Gets or sets the password of the user.
     /// </summary>
-    [EvoPassword(8, minusLettersCount: 1, majusLettersCount: 1, numberCount: 1, specialCharCount: 1, allowNull: true, ErrorMessage = "Invalid password")]
+    [EvoPassword(8, minLowerCase: 1, minUppperCase: 1, minNumber: 1, minSpecial: 1, canBeNull: true, ErrorMessage = "Invalid password")]
     public string? Password { get; set; }
 
     /// <summary>

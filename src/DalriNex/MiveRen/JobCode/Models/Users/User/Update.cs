@@ -30,7 +30,7 @@ public class Update
     /// <summary>
     /// Gets or sets the password of the user.
     /// </summary>
-    [EvoPassword(8, minusLettersCount: 1, majusLettersCount: 1, numberCount: 1, specialCharCount: 1, allowNull: true)]
+    [EvoPassword(8, minLowerCase: 1, minUppperCase: 1, minNumber: 1, minSpecial: 1, canBeNull: true)]
     public string? Password { get; set; }
     
     /// <summary>
