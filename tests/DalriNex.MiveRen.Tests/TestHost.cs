@@ -1,0 +1,36 @@
+using DalriNex.MiveRen;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DalriNex.MiveRen.Tests;
+
+/// <summary>
+/// A host from Program.BuildHost on a fresh SQLite file, with one service scope.
+/// </summary>
+public sealed class TestHost : IDisposable
+{
+    public IHost Host { get; }
+    public IServiceScope Scope { get; }
+
+    public TestHost(params string[] args)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"miveren-{Guid.NewGuid():N}.db");
+        Host = Program.BuildHost([$"--ConnectionStrings:MiveRen=Data Source={path}", "--Logging:LogLevel:Default=Warning", .. args]);
+        Scope = Host.Services.CreateScope();
+    }
+
+    public T Get<T>() where T : notnull => Scope.ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>
+    /// A new scope, so a new DbContext that sees only what was saved.
+    /// </summary>
+    public T Fresh<T>() where T : notnull => Host.Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+
+    public void Dispose()
+    {
+        Scope.Dispose();
+        Host.Dispose();
+    }
+}
