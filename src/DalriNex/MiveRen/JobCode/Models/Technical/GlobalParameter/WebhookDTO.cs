@@ -14,4 +14,11 @@ public class WebhookDTO
     public Detail? Instance { get; set; }
     public string? Code { get; set; }
     public GlobalParameterManager.GlobalParameterEventArg.Operation Op { get; set; }
+
+    public WebhookDTO(GlobalParameterManager.GlobalParameterEventArg args)
+    {
+        Instance = args.Instance == null ? null : new Detail(args.Instance);
+        Code = args.Code;
+        Op = args.Op;
+    }
 }

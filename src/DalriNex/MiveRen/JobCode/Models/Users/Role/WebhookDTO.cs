@@ -10,4 +10,11 @@ public class WebhookDTO
     public ListItem? Role { get; set; }
     public string? Code { get; set; }
     public RolesManager.RoleEventArg.Operation Op { get; set; }
+
+    public WebhookDTO(RolesManager.RoleEventArg args)
+    {
+        Role = args.Instance == null ? null : new ListItem(args.Instance);
+        Code = args.Code;
+        Op = args.Op;
+    }
 }

@@ -10,4 +10,11 @@ public class WebhookDTO
     public ListItem? User { get; set; }
     public long? Id { get; set; }
     public UsersManager.UserEventArg.Operation Op { get; set; }
+
+    public WebhookDTO(UsersManager.UserEventArg args)
+    {
+        User = args.Instance == null ? null : new ListItem(args.Instance);
+        Id = args.Id;
+        Op = args.Op;
+    }
 }
