@@ -150,7 +150,7 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                     }
                     else
                     {
-                        senderProvider = (IEmail_Sender)type.GetConstructors().First().Invoke([_logger]);
+                        senderProvider = (IEmail_Sender)type.GetConstructors().First().Invoke([_emailSettingsProvider, _logger]);
                     }
                 }
 

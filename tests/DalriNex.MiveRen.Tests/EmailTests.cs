@@ -1,0 +1,147 @@
+using System.Net;
+using System.Text;
+using System.Web;
+using DalriNex.MiveRen.Context;
+using DalriNex.MiveRen.Context.Communication.Email;
+using DalriNex.MiveRen.JobCode.Dependancies;
+using DalriNex.MiveRen.JobCode.Managers.Communication.Emails;
+using DalriNex.MiveRen.JobCode.Managers.User;
+using DalriNex.MiveRen.JobCode.Services.Emails;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using MimeKit;
+using UserCreate = DalriNex.MiveRen.JobCode.Models.Users.User.Create;
+
+namespace DalriNex.MiveRen.Tests;
+
+public class EmailTests
+{
+    private static Context.Users.User CreateUser(TestHost host)
+        => host.Get<UsersManager>().CreateUser(new UserCreate
+        {
+            Identifier = "mailuser", Email = "mail.user@example.com", FirstName = "Mail", LastName = "User", CanLogIn = true
+        }, 1);
+
+    private static Email QueuedEmail(TestHost host)
+        => host.Fresh<EvoDbContext>().Emails.Include(e => e.Recipients).Single();
+
+    private static Task<bool> RunSender(TestHost host)
+        => new Sender(host.Fresh<EmailSettingsProvider>(), host.Fresh<EvoDbContext>(), host.Get<ILogger<EmailWorker>>()).Execute();
+
+    [Fact]
+    public async Task Reset_request_queues_the_ResetPassword_template_with_its_link()
+    {
+        using var host = new TestHost();
+        var user = CreateUser(host);
+
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+
+        var token = host.Fresh<EvoDbContext>().Users.Single(u => u.Id == user.Id).PasswordRequestToken;
+        var email = QueuedEmail(host);
+        Assert.True(email.IsTechnical);
+        Assert.False(email.Sent);
+        Assert.Equal("mail.user@example.com", Assert.Single(email.Recipients).To);
+        Assert.Contains("<h1>Hello Mail User</h1>", email.Body);
+        Assert.Contains($"href=\"http://localhost/reset-password?token={HttpUtility.UrlEncode(token)}\"", email.Body);
+        Assert.Equal(user.Id, host.Fresh<UsersManager>().CheckResetPasswordToken(token).Id);
+    }
+
+    [Fact]
+    public async Task Notifications_queue_their_templates()
+    {
+        using var host = new TestHost();
+        var user = CreateUser(host);
+        var emails = host.Get<EmailsManager>();
+
+        Assert.True(await emails.NotifyUserAccountCreated(user, 1));
+        Assert.NotNull(user.PasswordRequestToken);
+        Assert.True(await emails.NotifyUserAccountCreated(user, 1, noLink: true));
+        Assert.True(await emails.NotifyUserChangeFromAdmin(host.Get<EvoDbContext>().Users.Find(1L), 1));
+        Assert.False(await emails.NotifyUserChangeFromAdmin(null, 1));
+
+        var bodies = host.Fresh<EvoDbContext>().Emails.OrderBy(e => e.Id).Select(e => e.Body).ToList();
+        Assert.Equal(3, bodies.Count);
+        Assert.Contains("<strong>mailuser / mail.user@example.com</strong>", bodies[0]);
+        Assert.Contains($"http://localhost/reset-password?token={HttpUtility.UrlEncode(user.PasswordRequestToken)}", bodies[0]);
+        Assert.DoesNotContain("reset-password", bodies[1]);
+        Assert.Contains("a été modifié par un administrateur", bodies[2]);
+    }
+
+    [Fact]
+    public async Task Sender_delivers_over_STARTTLS_and_marks_sent()
+    {
+        using var smtp = new SmtpTestServer();
+#pragma warning disable SYSLIB0014
+        ServicePointManager.ServerCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == smtp.Certificate.GetCertHashString();
+#pragma warning restore SYSLIB0014
+        using var host = new TestHost($"--DefaultEmailSettings:SMTP_port={smtp.Port}");
+        CreateUser(host);
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+
+        Assert.True(await RunSender(host));
+
+        var (recipients, overTls, data) = Assert.Single(smtp.Messages);
+        Assert.True(overTls);
+        Assert.Equal(["mail.user@example.com"], recipients);
+        var message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data)));
+        Assert.Equal("no-reply@localhost", message.From.Mailboxes.Single().Address);
+        Assert.Contains("Réinitialiser votre mot de passe", message.Subject);
+        Assert.Contains("href=\"http://localhost/reset-password?token=", message.HtmlBody);
+
+        var email = QueuedEmail(host);
+        Assert.True(email.Sent);
+        Assert.False(email.Error);
+        Assert.True(email.Recipients.Single().Sent);
+        Assert.True(await RunSender(host));
+        Assert.Single(smtp.Messages);
+    }
+
+    [Fact]
+    public async Task Sender_goes_through_the_API_when_SendBySMTP_is_false()
+    {
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/v3/";
+        port.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(url);
+        listener.Start();
+        var output = new StringWriter();
+        using var stop = new CancellationTokenSource();
+        var serving = BrevoApiStandIn.Program.Serve(listener, "test-key", output, stop.Token);
+        brevo_csharp.Client.Configuration.Default.BasePath = url;
+
+        using var host = new TestHost("--DefaultEmailSettings:SendBySMTP=false", "--DefaultEmailSettings:ApiProvider_API_Key=test-key");
+        CreateUser(host);
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+
+        Assert.True(await RunSender(host));
+        stop.Cancel();
+        await serving;
+
+        var received = output.ToString();
+        Assert.Contains("From: MiveRen <no-reply@localhost>", received);
+        Assert.Contains("To: mail.user@example.com", received);
+        Assert.Contains("Réinitialiser votre mot de passe", received);
+        Assert.Contains("href=\"http://localhost/reset-password?token=", received);
+        var email = QueuedEmail(host);
+        Assert.True(email.Sent);
+        Assert.True(email.Recipients.Single().Sent);
+    }
+
+    [Fact]
+    public async Task Failed_send_marks_the_email_in_error()
+    {
+        using var host = new TestHost("--DefaultEmailSettings:SenderFrom=not an address");
+        CreateUser(host);
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+
+        Assert.True(await RunSender(host));
+
+        var email = QueuedEmail(host);
+        Assert.False(email.Sent);
+        Assert.True(email.Error);
+        Assert.NotNull(email.ErrorOn);
+        Assert.False(email.Recipients.Single().Sent);
+    }
+}
