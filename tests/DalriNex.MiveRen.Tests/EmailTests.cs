@@ -10,18 +10,11 @@ using DalriNex.MiveRen.JobCode.Services.Emails;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using MimeKit;
-using UserCreate = DalriNex.MiveRen.JobCode.Models.Users.User.Create;
 
 namespace DalriNex.MiveRen.Tests;
 
 public class EmailTests
 {
-    private static Context.Users.User CreateUser(TestHost host)
-        => host.Get<UsersManager>().CreateUser(new UserCreate
-        {
-            Identifier = "mailuser", Email = "mail.user@example.com", FirstName = "Mail", LastName = "User", CanLogIn = true
-        }, 1);
-
     private static Email QueuedEmail(TestHost host)
         => host.Fresh<EvoDbContext>().Emails.Include(e => e.Recipients).Single();
 
@@ -32,16 +25,16 @@ public class EmailTests
     public async Task Reset_request_queues_the_ResetPassword_template_with_its_link()
     {
         using var host = new TestHost();
-        var user = CreateUser(host);
+        var user = host.CreateUser("mailuser");
 
-        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mailuser@example.com");
 
         var token = host.Fresh<EvoDbContext>().Users.Single(u => u.Id == user.Id).PasswordRequestToken;
         var email = QueuedEmail(host);
         Assert.True(email.IsTechnical);
         Assert.False(email.Sent);
-        Assert.Equal("mail.user@example.com", Assert.Single(email.Recipients).To);
-        Assert.Contains("<h1>Hello Mail User</h1>", email.Body);
+        Assert.Equal("mailuser@example.com", Assert.Single(email.Recipients).To);
+        Assert.Contains("<h1>Hello Firstmailuser Lastmailuser</h1>", email.Body);
         Assert.Contains($"href=\"http://localhost/reset-password?token={HttpUtility.UrlEncode(token)}\"", email.Body);
         Assert.Equal(user.Id, host.Fresh<UsersManager>().CheckResetPasswordToken(token).Id);
     }
@@ -50,7 +43,7 @@ public class EmailTests
     public async Task Notifications_queue_their_templates()
     {
         using var host = new TestHost();
-        var user = CreateUser(host);
+        var user = host.CreateUser("mailuser");
         var emails = host.Get<EmailsManager>();
 
         Assert.True(await emails.NotifyUserAccountCreated(user, 1));
@@ -61,7 +54,7 @@ public class EmailTests
 
         var bodies = host.Fresh<EvoDbContext>().Emails.OrderBy(e => e.Id).Select(e => e.Body).ToList();
         Assert.Equal(3, bodies.Count);
-        Assert.Contains("<strong>mailuser / mail.user@example.com</strong>", bodies[0]);
+        Assert.Contains("<strong>mailuser / mailuser@example.com</strong>", bodies[0]);
         Assert.Contains($"http://localhost/reset-password?token={HttpUtility.UrlEncode(user.PasswordRequestToken)}", bodies[0]);
         Assert.DoesNotContain("reset-password", bodies[1]);
         Assert.Contains("a été modifié par un administrateur", bodies[2]);
@@ -75,14 +68,14 @@ public class EmailTests
         ServicePointManager.ServerCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == smtp.Certificate.GetCertHashString();
 #pragma warning restore SYSLIB0014
         using var host = new TestHost($"--DefaultEmailSettings:SMTP_port={smtp.Port}");
-        CreateUser(host);
-        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+        host.CreateUser("mailuser");
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mailuser@example.com");
 
         Assert.True(await RunSender(host));
 
         var (recipients, overTls, data) = Assert.Single(smtp.Messages);
         Assert.True(overTls);
-        Assert.Equal(["mail.user@example.com"], recipients);
+        Assert.Equal(["mailuser@example.com"], recipients);
         var message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(data)));
         Assert.Equal("no-reply@localhost", message.From.Mailboxes.Single().Address);
         Assert.Contains("Réinitialiser votre mot de passe", message.Subject);
@@ -112,8 +105,8 @@ public class EmailTests
         brevo_csharp.Client.Configuration.Default.BasePath = url;
 
         using var host = new TestHost("--DefaultEmailSettings:SendBySMTP=false", "--DefaultEmailSettings:ApiProvider_API_Key=test-key");
-        CreateUser(host);
-        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+        host.CreateUser("mailuser");
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mailuser@example.com");
 
         Assert.True(await RunSender(host));
         stop.Cancel();
@@ -121,7 +114,7 @@ public class EmailTests
 
         var received = output.ToString();
         Assert.Contains("From: MiveRen <no-reply@localhost>", received);
-        Assert.Contains("To: mail.user@example.com", received);
+        Assert.Contains("To: mailuser@example.com", received);
         Assert.Contains("Réinitialiser votre mot de passe", received);
         Assert.Contains("href=\"http://localhost/reset-password?token=", received);
         var email = QueuedEmail(host);
@@ -133,8 +126,8 @@ public class EmailTests
     public async Task Failed_send_marks_the_email_in_error()
     {
         using var host = new TestHost("--DefaultEmailSettings:SenderFrom=not an address");
-        CreateUser(host);
-        await host.Fresh<UsersManager>().RequestResetPasswordToken("mail.user@example.com");
+        host.CreateUser("mailuser");
+        await host.Fresh<UsersManager>().RequestResetPasswordToken("mailuser@example.com");
 
         Assert.True(await RunSender(host));
 

@@ -6,7 +6,6 @@ using DalriNex.MiveRen.JobCode.Managers.Users;
 using Microsoft.EntityFrameworkCore;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
 using TokenCreate = DalriNex.MiveRen.JobCode.Models.Users.PersonalTokens.Create;
-using UserCreate = DalriNex.MiveRen.JobCode.Models.Users.User.Create;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -18,10 +17,7 @@ public class PersonalTokenTests : IDisposable
     public PersonalTokenTests()
     {
         _host.Get<RolesManager>().CreateRole(new RoleCreate { Code = "READER", Label = "Reader", Level = 5, Grants = ["USER_READ", "ROLE_READ"] }, 1);
-        _userId = _host.Get<UsersManager>().CreateUser(new UserCreate
-        {
-            Identifier = "tokenuser", Email = "token@example.com", FirstName = "Tok", LastName = "En", CanLogIn = true, Roles = ["READER"]
-        }, 1).Id;
+        _userId = _host.CreateUser("tokenuser", "READER").Id;
     }
 
     public void Dispose() => _host.Dispose();

@@ -1,4 +1,8 @@
 using DalriNex.MiveRen.Context;
+using DalriNex.MiveRen.Context.Users;
+using DalriNex.MiveRen.JobCode.Services;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.EntityFrameworkCore;
 using GrantRef = DalriNex.MiveRen.Context.DataDefs.Grant;
@@ -32,5 +36,27 @@ public class StartTests
             Assert.Equal("localhost", db.EmailSettings.Single(s => s.Setting == "SMTP_server").Value);
             Assert.Equal(1, db.EmailSettings.Count(s => s.Setting == "SendBySMTP"));
         }
+    }
+
+    [Fact]
+    public async Task PurgeUserToken_deletes_the_tokens_whose_both_expiries_are_past()
+    {
+        using var host = new TestHost();
+        var db = host.Get<EvoDbContext>();
+        var past = DateTime.UtcNow.AddHours(-1);
+        var future = DateTime.UtcNow.AddHours(1);
+        db.UserTokens.AddRange(
+            new UserToken { AccessExpiresAt = past, RefreshExpiresAt = past },
+            new UserToken { AccessExpiresAt = past, RefreshExpiresAt = future },
+            new UserToken { AccessExpiresAt = future, RefreshExpiresAt = future });
+        db.SaveChanges();
+
+        var purge = new PurgeUserToken(host.Get<ILogger<PurgeUserToken>>(), host.Get<IConfiguration>(), host.Host.Services);
+        await purge.StartAsync(CancellationToken.None);
+        for (int i = 0; i < 100 && host.Fresh<EvoDbContext>().UserTokens.Count() == 3; i++)
+            await Task.Delay(50);
+        await purge.StopAsync(CancellationToken.None);
+
+        Assert.Equal([future, future], host.Fresh<EvoDbContext>().UserTokens.Select(t => t.RefreshExpiresAt).ToList());
     }
 }

@@ -1,4 +1,5 @@
 using DalriNex.MiveRen;
+using DalriNex.MiveRen.JobCode.Managers.User;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -27,6 +28,22 @@ public sealed class TestHost : IDisposable
     /// A new scope, so a new DbContext that sees only what was saved.
     /// </summary>
     public T Fresh<T>() where T : notnull => Host.Services.CreateScope().ServiceProvider.GetRequiredService<T>();
+
+    /// <summary>
+    /// Creates, as the superadmin, the user {identifier} ({identifier}@example.com, password
+    /// Secret1!) with those roles.
+    /// </summary>
+    public Context.Users.User CreateUser(string identifier, params List<string> roles)
+        => Fresh<UsersManager>().CreateUser(new JobCode.Models.Users.User.Create
+        {
+            Identifier = identifier,
+            Email = identifier + "@example.com",
+            FirstName = "First" + identifier,
+            LastName = "Last" + identifier,
+            Password = "Secret1!",
+            CanLogIn = true,
+            Roles = roles
+        }, 1);
 
     public void Dispose()
     {
