@@ -37,7 +37,8 @@ public class Program
         });
 
         builder.Services.AddDbContext<EvoDbContext>(options =>
-            options.UseSqlite(builder.Configuration.GetConnectionString("MiveRen")));
+            options.UseSqlite(builder.Configuration.GetConnectionString("MiveRen"),
+                sqlite => sqlite.UseQuerySplittingBehavior(QuerySplittingBehavior.SingleQuery)));
 
         builder.Services.AddSingleton<IHash, Pbkdf2Hash>();
         builder.Services.AddSingleton<ITemplateManager, MarkdownTemplateManager>();
@@ -63,8 +64,11 @@ public class Program
 
         using (var scope = host.Services.CreateScope())
         {
-            scope.ServiceProvider.GetRequiredService<EvoDbContext>().Database.EnsureCreated();
+            var db = scope.ServiceProvider.GetRequiredService<EvoDbContext>();
+            db.Database.EnsureCreated();
             scope.ServiceProvider.GetRequiredService<BaseRolesGrantsUsers>().Apply();
+            host.Services.GetRequiredService<ILogger<Program>>().LogInformation("Seeded: {grants} grants, {roles} roles, {users} users",
+                db.Grants.Count(), db.Roles.Count(), db.Users.Count());
             scope.ServiceProvider.GetRequiredService<EmailSettingsProvider>()
                 .Init(builder.Configuration.GetSection("DefaultEmailSettings"));
         }
