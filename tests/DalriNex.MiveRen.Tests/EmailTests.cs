@@ -92,10 +92,7 @@ public class EmailTests
     [Fact]
     public async Task Sender_goes_through_the_API_when_SendBySMTP_is_false()
     {
-        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/v3/";
-        port.Stop();
+        var url = $"http://127.0.0.1:{TestHost.FreeLoopbackPort()}/v3/";
         using var listener = new HttpListener();
         listener.Prefixes.Add(url);
         listener.Start();

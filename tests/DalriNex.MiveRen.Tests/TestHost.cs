@@ -45,6 +45,18 @@ public sealed class TestHost : IDisposable
             Roles = roles
         }, 1);
 
+    /// <summary>
+    /// A port free on loopback now, for a listener the test starts.
+    /// </summary>
+    public static int FreeLoopbackPort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public void Dispose()
     {
         Scope.Dispose();
