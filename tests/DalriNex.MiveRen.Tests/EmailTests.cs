@@ -55,7 +55,7 @@ public class EmailTests
         var bodies = host.Fresh<EvoDbContext>().Emails.OrderBy(e => e.Id).Select(e => e.Body).ToList();
         Assert.Equal(3, bodies.Count);
         Assert.Contains("<strong>mailuser / mailuser@example.com</strong>", bodies[0]);
-        Assert.Contains($"http://localhost/reset-password?token={HttpUtility.UrlEncode(user.PasswordRequestToken)}", bodies[0]);
+        Assert.Contains($"<a href=\"http://localhost/reset-password?token={HttpUtility.UrlEncode(user.PasswordRequestToken)}\"", bodies[0]);
         Assert.DoesNotContain("reset-password", bodies[1]);
         Assert.Contains("a été modifié par un administrateur", bodies[2]);
     }

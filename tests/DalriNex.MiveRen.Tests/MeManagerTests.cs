@@ -37,10 +37,11 @@ public class MeManagerTests : IDisposable
         var taken = new MeUpdate { Email = "other@example.com", FirstName = "Me", LastName = "Myself" };
         Assert.Equal(JobException.TypeError.CONFLICT, Assert.Throws<JobException>(() => Me.UpdateMe(taken, _meId)).Type);
 
-        Me.UpdateMe(new MeUpdate { Email = "me@example.com", FirstName = "Me", LastName = "Myself", Password = "Mine123!" }, _meId);
+        Me.UpdateMe(new MeUpdate { Email = "alicia@example.org", FirstName = "Me", LastName = "Myself", Password = "Mine123!" }, _meId);
         var me = Me.FetchMe(_meId);
-        Assert.Equal(("me@example.com", "Me Myself"), (me.Email, me.GetFullName(false, " ")));
-        Assert.Equal(_meId, _host.Fresh<UsersManager>().GetUserByIdentifierPassword("me", "Mine123!").Id);
+        Assert.Equal(("alicia@example.org", "Me Myself"), (me.Email, me.GetFullName(false, " ")));
+        Assert.Equal(_meId, _host.Fresh<UsersManager>().GetUserByIdentifierPassword("alicia@example.org", "Mine123!").Id);
+        Assert.Equal(JobException.TypeError.ACCESS_DENIED, Assert.Throws<JobException>(() => _host.Fresh<UsersManager>().GetUserByIdentifierPassword("me@example.com", "Mine123!")).Type);
 
         Assert.Equal(JobException.TypeError.MODEL_ERROR, Assert.Throws<JobException>(() => Me.UpdateMyPassword(_meId, "weakpass")).Type);
         Me.UpdateMyPassword(_meId, "Again123!");

@@ -39,6 +39,8 @@ public class RolesManagerTests : IDisposable
         Assert.Equal(10u, Roles.FetchRole("MEMBER", _managerId).Level);
         Assert.Equal(["USER_READ"], Roles.FetchRoleGrants("MEMBER", _managerId).Select(g => g.Code));
         Assert.Empty(Roles.FetchRoleGrants(Roles.CreateRole(Data("EMPTY", 10), 1).Code, 1));
+        Roles.CreateRole(new RoleCreate { Code = "LEAD", Label = "Lead", Level = 10, CanAdminItself = true }, 1);
+        Assert.True(Roles.FetchRole("LEAD", 1).CanAdminItself);
     }
 
     [Fact]
@@ -72,11 +74,12 @@ public class RolesManagerTests : IDisposable
     }
 
     [Fact]
-    public void UpdateRole_changes_the_label_within_the_level_rules()
+    public void UpdateRole_changes_the_label_and_level_within_the_level_rules()
     {
         Roles.CreateRole(Data("MEMBER", 10), 1);
-        Roles.UpdateRole("MEMBER", new RoleUpdate { Label = "  Members  ", Level = 10 }, _managerId);
-        Assert.Equal("Members", Roles.FetchRole("MEMBER", 1).Label);
+        Roles.UpdateRole("MEMBER", new RoleUpdate { Label = "  Members  ", Level = 25 }, _managerId);
+        var role = Roles.FetchRole("MEMBER", 1);
+        Assert.Equal(("Members", 25u), (role.Label, role.Level));
 
         Assert.Equal(JobException.TypeError.ACCESS_DENIED, ErrorOf(() => Roles.UpdateRole("MANAGER", new RoleUpdate { Label = "Self", Level = 5 }, _managerId)));
         Assert.Equal(JobException.TypeError.ACCESS_DENIED, ErrorOf(() => Roles.UpdateRole("MEMBER", new RoleUpdate { Label = "Up", Level = 4 }, _managerId)));

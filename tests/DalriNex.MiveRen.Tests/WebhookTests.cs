@@ -108,7 +108,7 @@ public class WebhookTests
 
         var body = listener.Next("user");
         Assert.Equal(user.Id, body.GetProperty("Id").GetInt64());
-        Assert.Equal("hooked", body.GetProperty("User").GetProperty("Identifier").GetString());
+        Assert.Equal(("hooked", user.Id), (body.GetProperty("User").GetProperty("Identifier").GetString(), body.GetProperty("User").GetProperty("Id").GetInt64()));
         Assert.Equal((int)UsersManager.UserEventArg.Operation.DELETION, body.GetProperty("Op").GetInt32());
 
         var parameters = _started.Value.Fresh<GlobalParameterManager>();

@@ -81,6 +81,7 @@ public class MeManager
         }
 
         user.Email = data.Email;
+        user.NormalizedEmail = Dependancies.StringEx.EvoNormalize(data.Email);
 
         if (!string.IsNullOrWhiteSpace(data.Password) &&
             !_modelValidator.ValidatePassword(data.Password, 8, 1, 1, 1, 1))

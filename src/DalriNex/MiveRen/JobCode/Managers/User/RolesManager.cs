@@ -79,7 +79,8 @@ namespace DalriNex.MiveRen.JobCode.Managers.User
             {
                 Code = data.Code,
                 Level = data.Level ?? 0,
-                Label = data.Label
+                Label = data.Label,
+                CanAdminItself = data.CanAdminItself
             };
 
             List<string> unknownGrants = new List<string>();
@@ -203,8 +204,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.User
                 throw new JobException("Role level must be greater than 0", JobException.TypeError.MODEL_ERROR);
 
             // Unlike CreateRole, an equal level is accepted here, so a caller at level 2 may keep
-            // a role at level 2. Note that data.Level is validated but never written to the role;
-            // only Label is changed below.
+            // a role at level 2.
             if (currentUserLevel > data.Level)
                 throw new JobException("Role level must be greater than logged user role level", JobException.TypeError.ACCESS_DENIED);
 
@@ -224,6 +224,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.User
                 throw new JobException("Role level must be greater than logged user role level", JobException.TypeError.ACCESS_DENIED);
 
             role.Label = data.Label.Trim();
+            role.Level = (uint)data.Level!;
 
             role.MarkModified(currentUserId);
 

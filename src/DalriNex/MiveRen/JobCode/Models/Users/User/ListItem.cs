@@ -39,7 +39,7 @@ public class ListItem: IUserDTO
     /// <param name="user">The user context.</param>
     public ListItem(Context.Users.User user)
     {
-        // Id is left at 0 because it is not copied from the user.
+        Id = user.Id;
         Identifier = user.Identifier;
         Email = user.Email;
         CanLogIn = user.CanLogIn;
