@@ -14,11 +14,11 @@ public sealed class TestHost : IDisposable
 {
     public IHost Host { get; }
     public IServiceScope Scope { get; }
+    private readonly string _path = Path.Combine(Path.GetTempPath(), $"miveren-{Guid.NewGuid():N}.db");
 
     public TestHost(params string[] args)
     {
-        var path = Path.Combine(Path.GetTempPath(), $"miveren-{Guid.NewGuid():N}.db");
-        Host = Program.BuildHost([$"--ConnectionStrings:MiveRen=Data Source={path}", "--Logging:LogLevel:Default=Warning", .. args]);
+        Host = Program.BuildHost([$"--ConnectionStrings:MiveRen=Data Source={_path}", "--Logging:LogLevel:Default=Warning", .. args]);
         Scope = Host.Services.CreateScope();
     }
 
@@ -61,5 +61,7 @@ public sealed class TestHost : IDisposable
     {
         Scope.Dispose();
         Host.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.Delete(_path);
     }
 }
