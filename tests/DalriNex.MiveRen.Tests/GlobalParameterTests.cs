@@ -7,6 +7,7 @@ using DalriNex.MiveRen.JobCode.Managers.Technical;
 using DalriNex.MiveRen.JobCode.Managers.User;
 using Models = DalriNex.MiveRen.JobCode.Models.Technical.GlobalParameter;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
+using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -29,8 +30,6 @@ public class GlobalParameterTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     private GlobalParameterManager Parameters => _host.Fresh<GlobalParameterManager>();
-
-    private static JobException.TypeError ErrorOf(Action action) => Assert.Throws<JobException>(action).Type;
 
     private GlobalParameter Create(string code, string value, GlobalParameter.ValueType? type, uint minLevel = 0)
         => Parameters.CreateGlobalParameter(new Models.Create { Code = code, Value = value, Type = type, MinLevel = minLevel }, 1);

@@ -2,6 +2,7 @@ using DalriNex.MiveRen.JobCode;
 using DalriNex.MiveRen.JobCode.Dependancies;
 using DalriNex.MiveRen.JobCode.Managers.User;
 using DalriNex.MiveRen.JobCode.Models.MetaData;
+using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -14,7 +15,7 @@ public class GrantsManagerTests
         var grants = host.Get<GrantsManager>();
 
         Assert.Equal("USER_READ", grants.FetchGrant("USER_READ", 1).Code);
-        Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, Assert.Throws<JobException>(() => grants.FetchGrant("user_read", 1)).Type);
+        Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, ErrorOf(() => grants.FetchGrant("user_read", 1)));
 
         Pagination pagination = null;
         var found = grants.FetchAllGrants(1, ref pagination, "Code", "desc", new QueryableEx.SearchQuery { Content = "Global_Param" });

@@ -2,6 +2,7 @@ using DalriNex.MiveRen.JobCode;
 using DalriNex.MiveRen.JobCode.Managers.User;
 using MeUpdate = DalriNex.MiveRen.JobCode.Models.Users.User.Me.Update;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
+using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -27,7 +28,7 @@ public class MeManagerTests : IDisposable
         Assert.Equal("me", Me.FetchMe(_meId).Identifier);
         Assert.Equal(["AUDITOR", "READER"], Me.FetchMyRoles(_meId).Select(r => r.Code).Order());
         Assert.Equal(["ROLE_READ", "USER_READ"], Me.FetchMyGrants(_meId).Select(g => g.Code).Order());
-        Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, Assert.Throws<JobException>(() => Me.FetchMyGrants(999)).Type);
+        Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, ErrorOf(() => Me.FetchMyGrants(999)));
     }
 
     [Fact]
@@ -35,15 +36,15 @@ public class MeManagerTests : IDisposable
     {
         _host.CreateUser("other");
         var taken = new MeUpdate { Email = "other@example.com", FirstName = "Me", LastName = "Myself" };
-        Assert.Equal(JobException.TypeError.CONFLICT, Assert.Throws<JobException>(() => Me.UpdateMe(taken, _meId)).Type);
+        Assert.Equal(JobException.TypeError.CONFLICT, ErrorOf(() => Me.UpdateMe(taken, _meId)));
 
         Me.UpdateMe(new MeUpdate { Email = "alicia@example.org", FirstName = "Me", LastName = "Myself", Password = "Mine123!" }, _meId);
         var me = Me.FetchMe(_meId);
         Assert.Equal(("alicia@example.org", "Me Myself"), (me.Email, me.GetFullName(false, " ")));
         Assert.Equal(_meId, _host.Fresh<UsersManager>().GetUserByIdentifierPassword("alicia@example.org", "Mine123!").Id);
-        Assert.Equal(JobException.TypeError.ACCESS_DENIED, Assert.Throws<JobException>(() => _host.Fresh<UsersManager>().GetUserByIdentifierPassword("me@example.com", "Mine123!")).Type);
+        Assert.Equal(JobException.TypeError.ACCESS_DENIED, ErrorOf(() => _host.Fresh<UsersManager>().GetUserByIdentifierPassword("me@example.com", "Mine123!")));
 
-        Assert.Equal(JobException.TypeError.MODEL_ERROR, Assert.Throws<JobException>(() => Me.UpdateMyPassword(_meId, "weakpass")).Type);
+        Assert.Equal(JobException.TypeError.MODEL_ERROR, ErrorOf(() => Me.UpdateMyPassword(_meId, "weakpass")));
         Me.UpdateMyPassword(_meId, "Again123!");
         Assert.Equal(_meId, _host.Fresh<UsersManager>().GetUserByIdentifierPassword("me", "Again123!").Id);
     }

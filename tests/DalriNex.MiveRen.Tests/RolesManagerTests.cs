@@ -5,6 +5,7 @@ using DalriNex.MiveRen.JobCode.Managers.User;
 using DalriNex.MiveRen.JobCode.Models.MetaData;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
 using RoleUpdate = DalriNex.MiveRen.JobCode.Models.Users.Role.Update;
+using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -26,8 +27,6 @@ public class RolesManagerTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     private RolesManager Roles => _host.Fresh<RolesManager>();
-
-    private static JobException.TypeError ErrorOf(Action action) => Assert.Throws<JobException>(action).Type;
 
     private static RoleCreate Data(string code, uint level, params List<string> grants) => new RoleCreate { Code = code, Label = code, Level = level, Grants = grants };
 

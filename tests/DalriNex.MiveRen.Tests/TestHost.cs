@@ -46,6 +46,11 @@ public sealed class TestHost : IDisposable
         }, 1);
 
     /// <summary>
+    /// The type of the JobException that the action throws; fails when it throws none.
+    /// </summary>
+    public static JobCode.JobException.TypeError ErrorOf(Action action) => Assert.Throws<JobCode.JobException>(action).Type;
+
+    /// <summary>
     /// A port free on loopback now, for a listener the test starts.
     /// </summary>
     public static int FreeLoopbackPort()

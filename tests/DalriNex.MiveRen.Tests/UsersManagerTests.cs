@@ -7,6 +7,7 @@ using DalriNex.MiveRen.Context;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
 using UserCreate = DalriNex.MiveRen.JobCode.Models.Users.User.Create;
 using UserUpdate = DalriNex.MiveRen.JobCode.Models.Users.User.Update;
+using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
 
@@ -28,8 +29,6 @@ public class UsersManagerTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     private UsersManager Users => _host.Fresh<UsersManager>();
-
-    private static JobException.TypeError ErrorOf(Action action) => Assert.Throws<JobException>(action).Type;
 
     [Fact]
     public void CreateUser_then_log_in_by_identifier_or_email()
