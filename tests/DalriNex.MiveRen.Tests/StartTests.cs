@@ -53,8 +53,7 @@ public class StartTests
 
         var purge = new PurgeUserToken(host.Get<ILogger<PurgeUserToken>>(), host.Get<IConfiguration>(), host.Host.Services);
         await purge.StartAsync(CancellationToken.None);
-        for (int i = 0; i < 100 && host.Fresh<EvoDbContext>().UserTokens.Count() == 3; i++)
-            await Task.Delay(50);
+        await TestHost.WaitUntil(() => host.Fresh<EvoDbContext>().UserTokens.Count() != 3);
         await purge.StopAsync(CancellationToken.None);
 
         Assert.Equal([future, future], host.Fresh<EvoDbContext>().UserTokens.Select(t => t.RefreshExpiresAt).ToList());

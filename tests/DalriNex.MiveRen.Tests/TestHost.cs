@@ -51,6 +51,15 @@ public sealed class TestHost : IDisposable
     public static JobCode.JobException.TypeError ErrorOf(Action action) => Assert.Throws<JobCode.JobException>(action).Type;
 
     /// <summary>
+    /// Waits, up to five seconds, until done() holds.
+    /// </summary>
+    public static async Task WaitUntil(Func<bool> done)
+    {
+        for (int i = 0; i < 100 && !done(); i++)
+            await Task.Delay(50);
+    }
+
+    /// <summary>
     /// A port free on loopback now, for a listener the test starts.
     /// </summary>
     public static int FreeLoopbackPort()

@@ -25,8 +25,7 @@ public class WebhookTests
         var host = new TestHost();
         host.Host.StartAsync().GetAwaiter().GetResult();
         var field = typeof(RolesManager).GetField("RoleCreatedHandler", BindingFlags.NonPublic | BindingFlags.Static)!;
-        for (int i = 0; i < 100 && field.GetValue(null) == null; i++)
-            Thread.Sleep(50);
+        TestHost.WaitUntil(() => field.GetValue(null) != null).GetAwaiter().GetResult();
         return host;
     });
 
@@ -86,10 +85,9 @@ public class WebhookTests
         Assert.Equal("HOOKED", body.GetProperty("Role").GetProperty("Code").GetString());
         Assert.Equal((int)RolesManager.RoleEventArg.Operation.CREATION, body.GetProperty("Op").GetInt32());
 
-        DateTime? lastCall = null;
-        for (int i = 0; i < 100 && lastCall == null; i++, await Task.Delay(50))
-            lastCall = _started.Value.Fresh<EvoDbContext>().Webhooks.Single(w => w.CallbackUrl == listener.Url + "role").LastCall;
-        Assert.NotNull(lastCall);
+        DateTime? LastCall() => _started.Value.Fresh<EvoDbContext>().Webhooks.Single(w => w.CallbackUrl == listener.Url + "role").LastCall;
+        await TestHost.WaitUntil(() => LastCall() != null);
+        Assert.NotNull(LastCall());
     }
 
     [Fact]
