@@ -7,6 +7,7 @@ using DalriNex.MiveRen.JobCode.Managers.Technical;
 using DalriNex.MiveRen.JobCode.Managers.User;
 using Models = DalriNex.MiveRen.JobCode.Models.Technical.GlobalParameter;
 using RoleCreate = DalriNex.MiveRen.JobCode.Models.Users.Role.Create;
+using Microsoft.Extensions.DependencyInjection;
 using static DalriNex.MiveRen.Tests.TestHost;
 
 namespace DalriNex.MiveRen.Tests;
@@ -98,5 +99,10 @@ public class GlobalParameterTests : IDisposable
         provider = _host.Fresh<GlobalParametersProvider>();
         Assert.Equal(40, provider.GetGlobalParameterValue(GlobalParameterCode.DefaultGridLimit, 10));
         Assert.True(provider.GetGlobalParameterValue(GlobalParameterCode.Language, false));
+
+        // Another scope's provider, and the end of that scope, leave this one on its own context.
+        using (var other = _host.Host.Services.CreateScope())
+            other.ServiceProvider.GetRequiredService<GlobalParametersProvider>();
+        Assert.Equal(40, provider.GetGlobalParameterValue(GlobalParameterCode.DefaultGridLimit, 10));
     }
 }

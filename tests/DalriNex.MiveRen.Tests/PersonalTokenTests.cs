@@ -63,6 +63,7 @@ public class PersonalTokenTests : IDisposable
     {
         var (raw, token) = Create("both", ["USER_READ", "ROLE_READ"]);
         _host.Fresh<RolesManager>().RemoveGrantToRole("READER", "ROLE_READ", 1);
+        Assert.Equal(["USER_READ"], _host.Fresh<PersonnalTokenManager>().GetGrants(raw));
 
         var result = await _host.Fresh<PersonnalTokenManager>().ValidateAndGetTokenWithUser(raw);
         Assert.Equal(["USER_READ"], result!.Value.grants);

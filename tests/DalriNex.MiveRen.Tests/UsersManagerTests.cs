@@ -127,14 +127,16 @@ public class UsersManagerTests : IDisposable
         Assert.False(Users.CheckIdentifierUniqueness("johnd"));
         Users.DeleteUser(user.Id, 1);
         Assert.True(_host.Fresh<EvoDbContext>().Users.Single(u => u.Id == user.Id).Deleted);
+        Assert.Equal(JobException.TypeError.ACCESS_DENIED, ErrorOf(() => Users.GetUserByIdentifierPassword("johnd", "Newpass1!")));
         Assert.True(Users.CheckEmailUniqueness("jdoe@example.com"));
         Assert.True(Users.CheckIdentifierUniqueness("johnd"));
         _host.CreateUser("jdoe");
     }
 
     [Fact]
-    public async Task Reset_password_from_the_emailed_token()
+    public async Task Reset_password_from_the_emailed_token_once_for_the_live_account()
     {
+        Users.DeleteUser(_host.CreateUser("jdoe").Id, 1);
         var user = _host.CreateUser("jdoe");
         Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, (await Assert.ThrowsAsync<JobException>(() => Users.RequestResetPasswordToken("nobody@example.com"))).Type);
         await Users.RequestResetPasswordToken("jdoe@example.com");
@@ -147,5 +149,6 @@ public class UsersManagerTests : IDisposable
 
         Assert.Equal(user.Id, Users.ResetPasswordFromToken(token, "Newpass1!").Id);
         Assert.Equal(user.Id, Users.GetUserByIdentifierPassword("jdoe", "Newpass1!").Id);
+        Assert.Equal(JobException.TypeError.RESSOURCE_NOT_FOUND, ErrorOf(() => Users.ResetPasswordFromToken(token, "Other1!!")));
     }
 }

@@ -11,7 +11,7 @@ namespace DalriNex.MiveRen.JobCode.Dependancies
     /// </summary>
     public class GlobalParametersProvider
     {
-        private static EvoDbContext _dbContext;
+        private EvoDbContext _dbContext;
 
         public GlobalParametersProvider(EvoDbContext dbContext)
         {

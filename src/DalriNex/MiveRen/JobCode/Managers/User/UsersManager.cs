@@ -145,10 +145,11 @@ public class UsersManager
   {
     var normalizedIdentifier = StringEx.EvoNormalize(identifier);
     // Several accounts can match the identifier or email, so the password is checked in memory and
-    // the first account whose hash matches wins. Deleted accounts are not filtered here.
+    // the first account whose hash matches wins. Deleted accounts are left out.
     Context.Users.User? user = _dbContext.Users
       .Include(u => u.Roles)
       .ThenInclude(r => r.Grants)
+      .Where(u => !u.Deleted)
       .Where(u => u.Identifier == normalizedIdentifier || u.NormalizedIdentifier == normalizedIdentifier ||
                   (emailAsIdentifier && (u.Email == normalizedIdentifier || u.NormalizedEmail == normalizedIdentifier)))
       .AsEnumerable()
@@ -347,8 +348,8 @@ public class UsersManager
   // Tokens
   public virtual async Task RequestResetPasswordToken(string email)
   {
-    // Deleted accounts are not filtered, and an unknown email raises not found.
-    var user = _dbContext.Users.Where(u => u.Email == email || u.NormalizedEmail == StringEx.EvoNormalize(email))
+    // Deleted accounts are left out, and an unknown email raises not found.
+    var user = _dbContext.Users.Where(u => !u.Deleted && (u.Email == email || u.NormalizedEmail == StringEx.EvoNormalize(email)))
       .FirstOrDefault();
     if (user == null)
     {
@@ -389,6 +390,7 @@ public class UsersManager
     
     (string hash, string salt) = _hash.Hash(password);
     user.Password = hash + "||" + salt;
+    user.PasswordRequestToken = null;
 
     // No logged-in user exists during a reset, so the change is recorded as made by the user
     // itself.

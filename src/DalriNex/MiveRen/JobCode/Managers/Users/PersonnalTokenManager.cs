@@ -88,8 +88,10 @@ namespace DalriNex.MiveRen.JobCode.Managers.Users
                     token.LastUsedAt = DateTime.UtcNow;
                     _dbContext.SaveChanges();
                     // A token with no own grant list falls back to every grant the user's roles
-                    // carry.
-                    return (token.Grants ?? token.User.GetGrants()).Select(g => g.Code).ToList();
+                    // carry; as in ValidateAndGetTokenWithUser, only the grants the user still
+                    // holds are returned.
+                    var userGrants = token.User.GetGrants().Select(g => g.Code).ToHashSet();
+                    return (token.Grants ?? token.User.GetGrants()).Select(g => g.Code).Where(userGrants.Contains).ToList();
                 }
             }
 
