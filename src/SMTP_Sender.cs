@@ -25,75 +25,74 @@ public class SMTP_Sender : IEmail_Sender
       , string ReplyTo = null
       , CancellationToken cancellationToken = default(CancellationToken))
     {
-        // Building MailMessage and MailAddress sits outside the try block, so a malformed sender,
-        // reply-to, recipient or attachment path throws to the caller instead of being returned.
-        MailMessage msg = new MailMessage
-        {
-            From = new MailAddress(_emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SenderFrom))
-        };
-        if (!String.IsNullOrEmpty(ReplyTo))
-        {
-            msg.ReplyToList.Add(new MailAddress(ReplyTo));
-
-        }
-
-        if(!String.IsNullOrEmpty(MailTo))
-        {
-            // Same ";" splitting as the API sender; an empty piece makes the MailAddress
-            // constructor throw.
-            var tab = MailTo.Split(";");
-
-            if (tab.Length > 0)
-            {
-                foreach (var item in tab)
-                {
-                    msg.To.Add(new MailAddress(item));
-                }
-            }
-        }
-        
-        if(!string.IsNullOrEmpty(MailCc))
-        {
-            var tab = MailCc.Split(";");
-
-            if (tab.Length > 0)
-            {
-                foreach (var item in tab)
-                {
-                    msg.CC.Add(new MailAddress(item));
-                }
-            }
-        }
-
-        if (!string.IsNullOrEmpty(MailCci))
-        {
-            var tab = MailCci.Split(";");
-
-            if (tab.Length > 0)
-            {
-                foreach (var item in tab)
-                {
-                    msg.Bcc.Add(new MailAddress(item));
-                }
-            }
-        }
-        
-        attachments.ForEach(att => {
-            msg.Attachments.Add(new Attachment(att));
-        });
-        msg.Subject = Subject;
-        // The body is always sent as HTML.
-        msg.IsBodyHtml = true;
-        msg.Body = Message;
-
+        // Building the message sits inside the try block, so a malformed sender, reply-to,
+        // recipient or attachment path is returned as the error message. The message is disposed
+        // on return, which closes its attachment files.
+        using MailMessage msg = new MailMessage();
         try
         {
+            msg.From = new MailAddress(_emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SenderFrom));
+            if (!String.IsNullOrEmpty(ReplyTo))
+            {
+                msg.ReplyToList.Add(new MailAddress(ReplyTo));
+
+            }
+
+            if(!String.IsNullOrEmpty(MailTo))
+            {
+                // Same ";" splitting as the API sender; an empty piece makes the MailAddress
+                // constructor throw.
+                var tab = MailTo.Split(";");
+
+                if (tab.Length > 0)
+                {
+                    foreach (var item in tab)
+                    {
+                        msg.To.Add(new MailAddress(item));
+                    }
+                }
+            }
+        
+            if(!string.IsNullOrEmpty(MailCc))
+            {
+                var tab = MailCc.Split(";");
+
+                if (tab.Length > 0)
+                {
+                    foreach (var item in tab)
+                    {
+                        msg.CC.Add(new MailAddress(item));
+                    }
+                }
+            }
+
+            if (!string.IsNullOrEmpty(MailCci))
+            {
+                var tab = MailCci.Split(";");
+
+                if (tab.Length > 0)
+                {
+                    foreach (var item in tab)
+                    {
+                        msg.Bcc.Add(new MailAddress(item));
+                    }
+                }
+            }
+        
+            attachments.ForEach(att => {
+                msg.Attachments.Add(new Attachment(att));
+            });
+            msg.Subject = Subject;
+            // The body is always sent as HTML.
+            msg.IsBodyHtml = true;
+            msg.Body = Message;
+
             string smtpServer = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SMTP_server);
             int port = _emailSettingsProvider.GetEmailSetting<int>(EmailSettingCode.SMTP_port);
             string mailUser = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SMTP_user);
             string mdp = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SMTP_mdp);
 
-            System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient()
+            using System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient()
             {
                 Host = smtpServer,
                 Port = port,
@@ -102,7 +101,7 @@ public class SMTP_Sender : IEmail_Sender
                 EnableSsl = true
             };
             // SmtpClient.Send is synchronous and is moved to the thread pool. The cancellation
-            // token is not passed on, and neither client nor message is disposed here.
+            // token is not passed on.
             await Task.Run(() =>
             {
                 client.Send(msg);

@@ -64,9 +64,6 @@ public class EmailTests
     public async Task Sender_delivers_over_STARTTLS_and_marks_sent()
     {
         using var smtp = new SmtpTestServer();
-#pragma warning disable SYSLIB0014
-        ServicePointManager.ServerCertificateValidationCallback = (_, certificate, _, _) => certificate?.GetCertHashString() == smtp.Certificate.GetCertHashString();
-#pragma warning restore SYSLIB0014
         using var host = new TestHost($"--DefaultEmailSettings:SMTP_port={smtp.Port}");
         host.CreateUser("mailuser");
         await host.Fresh<UsersManager>().RequestResetPasswordToken("mailuser@example.com");
@@ -117,6 +114,51 @@ public class EmailTests
         var email = QueuedEmail(host);
         Assert.True(email.Sent);
         Assert.True(email.Recipients.Single().Sent);
+    }
+
+    private static Email Queue(TestHost host, string body, List<string> to, params List<EmailAttachment> attachments)
+    {
+        var db = host.Fresh<EvoDbContext>();
+        var email = new Email { Subject = "Report", Body = body, Recipients = to.Select(address => new EmailRecipient { UserAssociated = db.Users.Find(1L), To = address }).ToList(), Attachments = attachments };
+        db.Emails.Add(email);
+        db.SaveChanges(1);
+        return email;
+    }
+
+    [Fact]
+    public async Task Sender_attaches_the_files_from_the_upload_folder_and_releases_them()
+    {
+        using var smtp = new SmtpTestServer();
+        var uploads = Directory.CreateTempSubdirectory().FullName + "/";
+        using var host = new TestHost($"--DefaultEmailSettings:SMTP_port={smtp.Port}", $"--DefaultEmailSettings:UploadDir={uploads}");
+        var email = Queue(host, "<p>Attached</p>", ["reader@example.com"], new EmailAttachment { File = "report.txt", Size = 6 });
+        var file = Directory.CreateDirectory(uploads + email.Id).FullName + "/report.txt";
+        File.WriteAllText(file, "report");
+
+        Assert.True(await RunSender(host));
+
+        Assert.True(QueuedEmail(host).Sent);
+        var message = MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(Assert.Single(smtp.Messages).data)));
+        Assert.Equal("report.txt", Assert.IsType<MimePart>(Assert.Single(message.Attachments)).FileName);
+        using (File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { }
+        Directory.Delete(uploads, true);
+    }
+
+    [Fact]
+    public async Task A_failed_recipient_keeps_the_email_in_error_and_only_it_is_tried_again()
+    {
+        using var smtp = new SmtpTestServer();
+        using var host = new TestHost($"--DefaultEmailSettings:SMTP_port={smtp.Port}");
+        Queue(host, "<p>Hello</p>", ["good@example.com", "bad@example.com;"]);
+
+        Assert.True(await RunSender(host));
+        Assert.True(await RunSender(host));
+
+        var email = QueuedEmail(host);
+        Assert.False(email.Sent);
+        Assert.True(email.Error);
+        Assert.Equal([(true, false), (false, true)], email.Recipients.OrderBy(r => r.Id).Select(r => (r.Sent, r.Error)));
+        Assert.Equal(["good@example.com"], Assert.Single(smtp.Messages).recipients);
     }
 
     [Fact]

@@ -9,7 +9,7 @@ namespace DalriNex.MiveRen.Tests;
 
 /// <summary>
 /// An SMTP server on loopback for the tests: it offers STARTTLS with a self-signed certificate for
-/// localhost and keeps each message it receives.
+/// localhost, which SmtpClient is told to trust, and keeps each message it receives.
 /// </summary>
 public sealed class SmtpTestServer : IDisposable
 {
@@ -27,6 +27,9 @@ public sealed class SmtpTestServer : IDisposable
         request.CertificateExtensions.Add(names.Build());
         using var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         Certificate = X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pfx), null);
+#pragma warning disable SYSLIB0014
+        ServicePointManager.ServerCertificateValidationCallback = (_, presented, _, _) => presented?.GetCertHashString() == Certificate.GetCertHashString();
+#pragma warning restore SYSLIB0014
 
         _listener.Start();
         _ = Task.Run(async () =>

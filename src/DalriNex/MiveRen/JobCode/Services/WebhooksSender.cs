@@ -67,36 +67,45 @@ namespace DalriNex.MiveRen.JobCode.Services
         {
             return async (sender, args) =>
             {
-                using var scope = _serviceProvider.CreateScope();
-                var webhookManager = scope.ServiceProvider.GetRequiredService<WebhooksManager>();
-                var dbContext = scope.ServiceProvider.GetRequiredService<EvoDbContext>();
-                var httpClient = _httpClientFactory.CreateClient();
-
-                var dtoConstructor = dtoType.GetConstructor([typeof(TEventArgs)]);
-                if (dtoConstructor is null)
+                // The handler is async void: an exception let out here would end the host
+                // process, so it is logged instead.
+                try
                 {
-                    _logger.LogCritical("DTO type {dtoType} don't have any constructor accepting {eventArgType} as parameter", dtoType.FullName, typeof(TEventArgs).FullName);
-                    throw new Exception($"DTO type {dtoType} don't have any constructor accepting {typeof(TEventArgs).FullName} as parameter");
+                    using var scope = _serviceProvider.CreateScope();
+                    var webhookManager = scope.ServiceProvider.GetRequiredService<WebhooksManager>();
+                    var dbContext = scope.ServiceProvider.GetRequiredService<EvoDbContext>();
+                    var httpClient = _httpClientFactory.CreateClient();
+
+                    var dtoConstructor = dtoType.GetConstructor([typeof(TEventArgs)]);
+                    if (dtoConstructor is null)
+                    {
+                        _logger.LogCritical("DTO type {dtoType} don't have any constructor accepting {eventArgType} as parameter", dtoType.FullName, typeof(TEventArgs).FullName);
+                        throw new Exception($"DTO type {dtoType} don't have any constructor accepting {typeof(TEventArgs).FullName} as parameter");
+                    }
+
+                    var instances = await webhookManager.FetchAllInstancesByTypeAsync(webhookType);
+
+                    foreach (var webhook in instances)
+                    {
+                        try
+                        {
+                            _logger.LogInformation("Trigger webhook ID {webhookId} of type {webhookType}....", webhook.Id, webhook.Type);
+                            var response = await httpClient.PostAsJsonAsync(webhook.CallbackUrl, dtoConstructor.Invoke([args]), new JsonSerializerOptions() { ReferenceHandler = ReferenceHandler.IgnoreCycles }); // IgnoreCycles allows to handle Gc reference that could lead to infinite loop on serialization
+                            webhook.LastCall = DateTime.UtcNow;
+                            _logger.Log(response.IsSuccessStatusCode ? LogLevel.Information : LogLevel.Warning, "Webhook ID {webhookId} of type {webhookType} URL responded with code {responseStatusCode}", webhook.Id, webhook.Type, response.StatusCode);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex, "Error when calling callback URL ({webhookCallbackUrl}) of webhook ID {webhookId} of type {webhookType}", webhook.CallbackUrl, webhook.Id, webhook.Type);
+                        }
+                    }
+
+                    await dbContext.SaveChangesAsync();
                 }
-
-                var instances = await webhookManager.FetchAllInstancesByTypeAsync(webhookType);
-
-                foreach (var webhook in instances)
+                catch (Exception ex)
                 {
-                    try
-                    {
-                        _logger.LogInformation("Trigger webhook ID {webhookId} of type {webhookType}....", webhook.Id, webhook.Type);
-                        var response = await httpClient.PostAsJsonAsync(webhook.CallbackUrl, dtoConstructor.Invoke([args]), new JsonSerializerOptions() { ReferenceHandler = ReferenceHandler.IgnoreCycles }); // IgnoreCycles allows to handle Gc reference that could lead to infinite loop on serialization
-                        webhook.LastCall = DateTime.UtcNow;
-                        _logger.Log(response.IsSuccessStatusCode ? LogLevel.Information : LogLevel.Warning, "Webhook ID {webhookId} of type {webhookType} URL responded with code {responseStatusCode}", webhook.Id, webhook.Type, response.StatusCode);
-                    }
-                    catch (Exception ex)
-                    {
-                        _logger.LogError(ex, "Error when calling callback URL ({webhookCallbackUrl}) of webhook ID {webhookId} of type {webhookType}", webhook.CallbackUrl, webhook.Id, webhook.Type);
-                    }
+                    _logger.LogError(ex, "Error when sending the webhooks of type {webhookType}", webhookType);
                 }
-
-                await dbContext.SaveChangesAsync();
             };
         }
     }

@@ -154,7 +154,9 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                     }
                 }
 
-                foreach (var recipient in mail.Recipients)
+                // A recipient already sent on an earlier run is not sent again.
+                bool allSent = true;
+                foreach (var recipient in mail.Recipients.Where(r => !r.Sent))
                 {
                     try
                     {
@@ -173,6 +175,7 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                             recipient.SendDate = null;
                             recipient.Error = true;
                             recipient.ErrorDate = DateTime.Now;
+                            allSent = false;
                         }
                     }
                     catch (Exception ex)
@@ -185,7 +188,7 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                     _dbContext.SaveChanges(0);
                 }
                 
-                return true;
+                return allSent;
             }
 
             return false;
@@ -204,7 +207,7 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                 s = new List<EmailAttachment>();
             }
 
-            var UploadDir = _emailSettingsProvider.GetEmailSetting<string>("ApiProvider_API_Key");
+            var UploadDir = _emailSettingsProvider.GetEmailSetting<string>("UploadDir");
             UploadDir += idServiceMail;
             foreach (var f in s)
             {
