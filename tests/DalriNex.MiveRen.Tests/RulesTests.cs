@@ -61,8 +61,8 @@ public class RulesTests
         Assert.True(new System.ComponentModel.DataAnnotations.EvoIdentifierAttribute().IsValid("john doe!"));
 
         var password = new System.ComponentModel.DataAnnotations.EvoPasswordAttribute(minUppperCase: 2);
-        Assert.True(password.IsValid("ABcd1!xy"));
-        Assert.False(password.IsValid("AbcD1!xy"));
+        Assert.True(password.IsValid("AbcD1!xy"));
+        Assert.False(password.IsValid("Abcd1!xy"));
         Assert.False(password.IsValid(null));
 
         var validator = new ModelValidator();

@@ -54,8 +54,8 @@ public sealed class EvoPasswordAttribute : DataTypeAttribute
     }
 
     /// <summary>
-    /// Checks length, then per-class minimums. Each regex needs the required count in a single
-    /// consecutive run, so with minUppperCase = 2, "AbcD1!xy" fails while "ABcd1!xy" passes.
+    /// Checks length, then per-class minimums. Each regex counts the characters of its class
+    /// anywhere, so with minUppperCase = 2, "AbcD1!xy" and "ABcd1!xy" both pass.
     /// </summary>
     public override bool IsValid(object? value)
     {
@@ -71,7 +71,7 @@ public sealed class EvoPasswordAttribute : DataTypeAttribute
         string stringValue = value as string;
 
         // null non autoriser et mdp null ou pas du bon type
-        if (stringValue == null || (!canBeNull && String.IsNullOrWhiteSpace(stringValue)) || stringValue.Length < optMiimumMinSize)
+        if (stringValue == null || (!canBeNull && String.IsNullOrWhiteSpace(stringValue)) || (!String.IsNullOrWhiteSpace(stringValue) && stringValue.Length < optMiimumMinSize))
         {
             return false;
         }
@@ -89,12 +89,12 @@ public sealed class EvoPasswordAttribute : DataTypeAttribute
         int optMinSpecial = minSpecial < 0 ? 0 : minSpecial;
 
         // regexs de controle du mot de passe
-        var regexUppercase = new Regex("[A-Z]{" + optMinUppperCase.ToString() + ",}");
-        var regexLowercase = new Regex("[a-z]{" + optMinLowerCase.ToString() + ",}");
-        var regexNumber = new Regex(@"\d{" + optMinNumber.ToString() + ",}");
+        var regexUppercase = new Regex("(?:[^A-Z]*[A-Z]){" + optMinUppperCase.ToString() + ",}");
+        var regexLowercase = new Regex("(?:[^a-z]*[a-z]){" + optMinLowerCase.ToString() + ",}");
+        var regexNumber = new Regex(@"(?:\D*\d){" + optMinNumber.ToString() + ",}");
         // Any character that is not a word character or whitespace counts as special, so "_" does
         // not count, while non-ASCII punctuation and symbols do.
-        var regexSpecial = new Regex(@"[^\w\d\s]{" + optMinSpecial.ToString() + ",}");
+        var regexSpecial = new Regex(@"(?:[\w\s]*[^\w\d\s]){" + optMinSpecial.ToString() + ",}");
 
         bool success = regexUppercase.IsMatch(stringValue)
             && regexLowercase.IsMatch(stringValue)

@@ -47,14 +47,14 @@ namespace DalriNex.MiveRen.JobCode.Dependancies.ModelValidator
             int minN = minNumber < 0 ? 0 : minNumber;
             int minSc = minSpecial < 0 ? 0 : minSpecial;
 
-            // Each pattern needs the required count as one consecutive run: with a minimum of 2,
-            // "aXbY" fails the upper-case check while "XY" passes.
-            Regex regexUpperCase = new Regex("[A-Z]{" + minUC.ToString() + ",}");
-            Regex regexLowerCase = new Regex("[a-z]{" + minLC.ToString() + ",}");
-            Regex regexNumber = new Regex(@"\d" + "{" + minN.ToString() + ",}");
+            // Each pattern counts the characters of its class anywhere in the password: with a
+            // minimum of 2, "aXbY" and "XY" both pass the upper-case check.
+            Regex regexUpperCase = new Regex("(?:[^A-Z]*[A-Z]){" + minUC.ToString() + ",}");
+            Regex regexLowerCase = new Regex("(?:[^a-z]*[a-z]){" + minLC.ToString() + ",}");
+            Regex regexNumber = new Regex(@"(?:\D*\d)" + "{" + minN.ToString() + ",}");
             // Special means anything that is not a word character, digit or whitespace; a minimum
             // of 0 always matches.
-            Regex regexSpecial = new Regex("[^\\w\\d\\s]" + "{" + minSc.ToString() + ",}");
+            Regex regexSpecial = new Regex("(?:[\\w\\s]*[^\\w\\d\\s])" + "{" + minSc.ToString() + ",}");
 
             if (!regexUpperCase.IsMatch(password) || !regexLowerCase.IsMatch(password) || !regexNumber.IsMatch(password) || !regexSpecial.IsMatch(password))
                 return false;
