@@ -91,7 +91,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.Users
                     // carry; as in ValidateAndGetTokenWithUser, only the grants the user still
                     // holds are returned.
                     var userGrants = token.User.GetGrants().Select(g => g.Code).ToHashSet();
-                    return (token.Grants ?? token.User.GetGrants()).Select(g => g.Code).Where(userGrants.Contains).ToList();
+                    return (token.Grants?.Select(g => g.Code) ?? userGrants).Where(userGrants.Contains).ToList();
                 }
             }
 
