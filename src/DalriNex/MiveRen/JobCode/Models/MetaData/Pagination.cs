@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace DalriNex.MiveRen.JobCode.Models.MetaData;
 
 public class Pagination : IMeta
@@ -44,48 +42,37 @@ public class Pagination : IMeta
     
     public IList<IMeta.MetaInfo> GenerateMetaInfos()
     {
-        const int getMetaInfoCount = 4;
-        var metaInfos = new List<IMeta.MetaInfo>(getMetaInfoCount);
-        // SetCount makes the list hold four entries, so the span has slots to write into; with
-        // only a capacity, the span would be empty.
-        CollectionsMarshal.SetCount(metaInfos, getMetaInfoCount);
-        
-        var span = CollectionsMarshal.AsSpan(metaInfos);
-        
-        var cpt = 0;
-        // Writes go through the span, so the entries come out in the order Page, Page-Size,
-        // Page-Count, Total.
-        span[cpt] = new IMeta.MetaInfo
-        {
-            Key = "Page",
-            Value = (Page ?? 1).ToString(),
-            Description = "Current sent page of data",
-            Type = "Integer"
-        };
-        cpt++;
-        span[cpt] = new IMeta.MetaInfo
-        {
-            Key = "Page-Size",
-            Value = PageSize.ToString(),
-            Description = "Current page number of elements (can be lower that limit in last page)",
-            Type = "Integer"
-        };
-        cpt++;
-        span[cpt] = new IMeta.MetaInfo
-        {
-            Key = "Page-Count",
-            Value = PageCount.ToString(),
-            Description = "Count of pages of data",
-            Type = "Integer"
-        };
-        cpt++;
-        span[cpt] = new IMeta.MetaInfo
-        {
-            Key = "Total",
-            Value = Total.ToString(),
-            Description = "Total count of elements",
-            Type = "Integer"
-        };
-        return metaInfos;
+        // The entries come out in the order Page, Page-Size, Page-Count, Total.
+        return
+        [
+            new IMeta.MetaInfo
+            {
+                Key = "Page",
+                Value = (Page ?? 1).ToString(),
+                Description = "Current sent page of data",
+                Type = "Integer"
+            },
+            new IMeta.MetaInfo
+            {
+                Key = "Page-Size",
+                Value = PageSize.ToString(),
+                Description = "Current page number of elements (can be lower that limit in last page)",
+                Type = "Integer"
+            },
+            new IMeta.MetaInfo
+            {
+                Key = "Page-Count",
+                Value = PageCount.ToString(),
+                Description = "Count of pages of data",
+                Type = "Integer"
+            },
+            new IMeta.MetaInfo
+            {
+                Key = "Total",
+                Value = Total.ToString(),
+                Description = "Total count of elements",
+                Type = "Integer"
+            }
+        ];
     }
 }
