@@ -31,10 +31,8 @@ public sealed class EvoEmailAddressAttribute : DataTypeAttribute
         if (stringValue == null)
             return false;
 
-        // Nothing is trimmed despite the name, so surrounding spaces fail the pattern.
-        string emailTrimmed = stringValue;
-
-        if (string.IsNullOrWhiteSpace(emailTrimmed))
+        // Nothing is trimmed, so surrounding spaces fail the pattern.
+        if (string.IsNullOrWhiteSpace(stringValue))
             return false;
 
         // utilise l'attribut historique
@@ -45,7 +43,7 @@ public sealed class EvoEmailAddressAttribute : DataTypeAttribute
 
         // The 250 ms timeout makes Regex.IsMatch throw RegexMatchTimeoutException instead of
         // returning false.
-        return emailTest && Regex.IsMatch(emailTrimmed, regexValidEmail, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
+        return emailTest && Regex.IsMatch(stringValue, regexValidEmail, RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
     }
 
     public override string FormatErrorMessage(string name)

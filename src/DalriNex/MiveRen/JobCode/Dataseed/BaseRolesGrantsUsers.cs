@@ -64,9 +64,7 @@ namespace DalriNex.MiveRen.JobCode.Dataseed
                                                     {
                                                         Code = def.Code,
                                                         Label = def.Label,
-                                                        Grants = new List<Grant>() { }
-                                                                        .Concat(_dbContext.Grants.Where(g => defGrants.Contains(g.Code)))
-                                                                        .ToList(),
+                                                        Grants = _dbContext.Grants.Where(g => defGrants.Contains(g.Code)).ToList(),
                                                         CanAdminItself = def.CanAdminItself,
                                                         Level = def.Level,
                                                     };

@@ -163,8 +163,7 @@ namespace DalriNex.MiveRen.JobCode.Dependancies
             if (column == null || columnValue == null || !columnValue.ToLower().Equals(column.ToLower()))
                 return query;
             
-            var res = (orderbyType.Equals("asc")) ? query.OrderBy(orderby) : query.OrderByDescending(orderby);
-            return res;
+            return orderbyType.Equals("asc") ? query.OrderBy(orderby) : query.OrderByDescending(orderby);
         }
 
         /// <summary>

@@ -160,13 +160,11 @@ namespace DalriNex.MiveRen.JobCode.Managers.User
             // This matches the filter in FetchRole: level 0 sees every role, and everyone else
             // sees their own level and above. The search runs a case-insensitive LIKE on Code
             // only.
-            List<Role> res = _dbContext.Roles.Where(r => (r.Level >= currentUserRoleLevel || currentUserRoleLevel == 0))
+            return _dbContext.Roles.Where(r => (r.Level >= currentUserRoleLevel || currentUserRoleLevel == 0))
                 .Search(search, a => EF.Functions.Like(a.Code.ToLower(), $"%{search!.Content.ToLower()}%"))
                 .ApplyOrderBy(FetchAllRoles_OrderBy, orderby, order)
                 .Paged(ref pagination)
                 .ToList();
-
-            return res;
         }
 
         /// <summary>

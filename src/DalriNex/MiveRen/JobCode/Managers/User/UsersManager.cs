@@ -285,8 +285,7 @@ public class UsersManager
     Context.Users.User? user = GetUserIfAllowed(id, currentUserId);
     
     // The whole role set is replaced, and permission is checked against the new roles.
-    List<Role>? Roles = CheckNewUserRolesPermission(roles, currentUserId);
-    user.Roles = Roles;
+    user.Roles = CheckNewUserRolesPermission(roles, currentUserId);
     
     _dbContext.SaveChanges(currentUserId);
     
@@ -411,13 +410,11 @@ public class UsersManager
   // Warning : In the context of miveren, level 0 is higher than level 1. In this case, the lowest level is the higher
   protected uint GetCurrentUserRoleLevel(long currentUserId)
   {
-    var roleLevels = _dbContext.Users
+    return _dbContext.Users
       .Include(u => u.Roles)
       .Where(u => u.Id == currentUserId)
       .First()!.Roles
       .Min(r => r.Level);
-
-    return roleLevels;
   }
 
   /// <summary>

@@ -195,9 +195,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.Communication.Emails
                 Subject = subject,
                 Attachments = null //No attachments for now
             };
-            List<EmailRecipient> recipients = new List<EmailRecipient> { };
-            recipients.AddRange(recipientUsers.Select(user => new EmailRecipient { UserAssociated = user, To = user.Email}));
-            email.Recipients = recipients;
+            email.Recipients = recipientUsers.Select(user => new EmailRecipient { UserAssociated = user, To = user.Email}).ToList();
             email.Body = content;
             email.Sent = false;
             email.Error = false;
