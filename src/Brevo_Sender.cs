@@ -16,20 +16,20 @@ public class Brevo_Sender : IEmail_Sender
 {
     private readonly ILogger<EmailWorker> _logger;
     private readonly EmailSettingsProvider _emailSettingsProvider;
-    public Brevo_Sender(EmailSettingsProvider EmailSettingsProvider, ILogger<EmailWorker> logger)
+    public Brevo_Sender(EmailSettingsProvider emailSettingsProvider, ILogger<EmailWorker> logger)
     {
         _logger = logger;
 
-        _emailSettingsProvider = EmailSettingsProvider;
+        _emailSettingsProvider = emailSettingsProvider;
 
         //config de l'api
-        var _apiKey = EmailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.ApiProvider_API_Key);
+        var apiKey = emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.ApiProvider_API_Key);
 
         // The API key is stored in the library's process-wide default configuration, so the first
         // non-blank key is kept and later instances do not replace it.
-        if (!string.IsNullOrWhiteSpace(_apiKey) && !Configuration.Default.ApiKey.ContainsKey("api-key"))
+        if (!string.IsNullOrWhiteSpace(apiKey) && !Configuration.Default.ApiKey.ContainsKey("api-key"))
         {
-            Configuration.Default.AddApiKey("api-key", _apiKey);
+            Configuration.Default.AddApiKey("api-key", apiKey);
         }
     }
 
@@ -45,7 +45,7 @@ public class Brevo_Sender : IEmail_Sender
 
         var senderFrom = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SenderFrom);
 
-        SendSmtpEmailSender Email = new SendSmtpEmailSender(_emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SenderName), senderFrom);
+        SendSmtpEmailSender sender = new SendSmtpEmailSender(_emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SenderName), senderFrom);
 
         List<SendSmtpEmailTo> smtpEmailTo = new List<SendSmtpEmailTo>();
 
@@ -116,7 +116,7 @@ public class Brevo_Sender : IEmail_Sender
                 Subject = Subject,
                 HtmlContent = Message,
                 Attachment = smtpEmailAttachment.Count == 0 ? null : smtpEmailAttachment,
-                Sender = Email
+                Sender = sender
             });
             _logger.LogInformation("Email sent.");
             return String.Empty;

@@ -26,12 +26,12 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
 
                 using (var scope = _services.CreateScope())
                 {
-                    var _dbContext =
+                    var dbContext =
                         scope.ServiceProvider.GetRequiredService<EvoDbContext>();
-                    var EmailSettingsProvider = 
+                    var emailSettingsProvider = 
                         scope.ServiceProvider.GetRequiredService<EmailSettingsProvider>();
-                    Sender sending = new Sender(EmailSettingsProvider, _dbContext, _logger);
-                    await sending.RunTask();
+                    Sender sender = new Sender(emailSettingsProvider, dbContext, _logger);
+                    await sender.RunTask();
                 }
 
                 // log time, then wait 60
@@ -47,14 +47,14 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
         private bool sendBySMTP;
         private EmailSettingsProvider _emailSettingsProvider;
 
-        public Sender(EmailSettingsProvider EmailSettingsProvider, EvoDbContext dbContext, ILogger<EmailWorker> logger)
+        public Sender(EmailSettingsProvider emailSettingsProvider, EvoDbContext dbContext, ILogger<EmailWorker> logger)
         {
             _logger = logger;
             _dbContext = dbContext;
-            _emailSettingsProvider = EmailSettingsProvider;
-            sendBySMTP = EmailSettingsProvider.GetEmailSetting<bool>("SendBySMTP");
-            var ApiKey = EmailSettingsProvider.GetEmailSetting<string>("ApiProvider_API_Key");
-            if (!sendBySMTP && string.IsNullOrWhiteSpace(ApiKey))
+            _emailSettingsProvider = emailSettingsProvider;
+            sendBySMTP = emailSettingsProvider.GetEmailSetting<bool>("SendBySMTP");
+            var apiKey = emailSettingsProvider.GetEmailSetting<string>(Context.DataDefs.EmailSettingCode.ApiProvider_API_Key);
+            if (!sendBySMTP && string.IsNullOrWhiteSpace(apiKey))
             {// if there is no api key, then fallback to smtp
                 _logger.LogInformation("🔑No API Key found for Brevo, swithing to SMTP");
                 sendBySMTP = true;
@@ -126,13 +126,13 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
 
                 var message = (mail.Body ?? "");
 
-                var ApiProvider = _emailSettingsProvider.GetEmailSetting<string>(Context.DataDefs.EmailSettingCode.ApiProvider_Name);
+                var apiProvider = _emailSettingsProvider.GetEmailSetting<string>(Context.DataDefs.EmailSettingCode.ApiProvider_Name);
                 IEmail_Sender senderProvider;
                 if (sendBySMTP)
                 {
                     senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
                 }
-                else if (string.IsNullOrEmpty(ApiProvider))
+                else if (string.IsNullOrEmpty(apiProvider))
                 {
                     _logger.LogError("No api provider found or missing. Switching to SMTP");
                     senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
@@ -141,11 +141,11 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                 {
                     var type = typeof(IEmail_Sender).Assembly.DefinedTypes.FirstOrDefault(t =>
                         t.IsAssignableTo(typeof(IEmail_Sender))
-                        && ApiProvider != null && t.Name.StartsWith(ApiProvider, StringComparison.OrdinalIgnoreCase));
+                        && apiProvider != null && t.Name.StartsWith(apiProvider, StringComparison.OrdinalIgnoreCase));
 
                     if (type == null)
                     {
-                        _logger.LogError("No api sender found for " + ApiProvider + ". Switching to SMTP");
+                        _logger.LogError("No api sender found for " + apiProvider + ". Switching to SMTP");
                         senderProvider = new SMTP_Sender(_emailSettingsProvider, _logger);
                     }
                     else
@@ -160,9 +160,9 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
                 {
                     try
                     {
-                        var r = await senderProvider.SendEmailAsync(recipient.To, sujet, message, recipient.Cc, recipient.Bcc, attachments, mail.ReplyTo);
+                        var error = await senderProvider.SendEmailAsync(recipient.To, sujet, message, recipient.Cc, recipient.Bcc, attachments, mail.ReplyTo);
 
-                        if (string.IsNullOrEmpty(r))
+                        if (string.IsNullOrEmpty(error))
                         {
                             recipient.Sent = true;
                             recipient.SendDate = DateTime.Now;
@@ -194,27 +194,25 @@ namespace DalriNex.MiveRen.JobCode.Services.Emails
             return false;
         }
 
-        private List<string> GetAttachedFiles(long idServiceMail, out int size)
+        private List<string> GetAttachedFiles(long emailId, out int size)
         {
             size = 0;
             var files = new List<string>();
 
 
-            var s = _dbContext.Emails.Include(t => t.Attachments).Include(t => t.Recipients).First(t => t.Id == idServiceMail)
+            var emailAttachments = _dbContext.Emails.Include(t => t.Attachments).Include(t => t.Recipients).First(t => t.Id == emailId)
                 .Attachments;
-            if (s == null)
+            if (emailAttachments == null)
             {
-                s = new List<EmailAttachment>();
+                emailAttachments = new List<EmailAttachment>();
             }
 
-            var UploadDir = _emailSettingsProvider.GetEmailSetting<string>("UploadDir");
-            UploadDir += idServiceMail;
-            foreach (var f in s)
+            var uploadDir = _emailSettingsProvider.GetEmailSetting<string>("UploadDir");
+            uploadDir += emailId;
+            foreach (var attachment in emailAttachments)
             {
-                {
-                    files.Add(UploadDir + "/" + f.File);
-                    size += f.Size;
-                }
+                files.Add(uploadDir + "/" + attachment.File);
+                size += attachment.Size;
             }
 
             return files;
