@@ -60,7 +60,7 @@ public sealed class EvoPasswordAttribute : DataTypeAttribute
     public override bool IsValid(object? value)
     {
         // option de taille mini minimum
-        int optMiimumMinSize = minSize < 0 ? 1 : minSize;
+        int optMinSize = minSize < 0 ? 1 : minSize;
 
         // permet les mdp null
         if (canBeNull && value == null)
@@ -71,7 +71,7 @@ public sealed class EvoPasswordAttribute : DataTypeAttribute
         string stringValue = value as string;
 
         // null non autoriser et mdp null ou pas du bon type
-        if (stringValue == null || (!canBeNull && String.IsNullOrWhiteSpace(stringValue)) || (!String.IsNullOrWhiteSpace(stringValue) && stringValue.Length < optMiimumMinSize))
+        if (stringValue == null || (!canBeNull && String.IsNullOrWhiteSpace(stringValue)) || (!String.IsNullOrWhiteSpace(stringValue) && stringValue.Length < optMinSize))
         {
             return false;
         }

@@ -95,7 +95,7 @@ namespace DalriNex.MiveRen.JobCode.Dataseed
                 {
                     // Created only when no user holds the super-administrator role, so repeated
                     // runs never add a second default account.
-                    var from_dev = new User()
+                    var superAdmin = new User()
                     {
                         Identifier = "superadmin",
                         Email = "admin@company.example",
@@ -108,7 +108,7 @@ namespace DalriNex.MiveRen.JobCode.Dataseed
                         NormalizedIdentifier = "superadmin".EvoNormalize(),
                         CanLogIn = true,
                     };
-                    _dbContext.Users.Add(from_dev);
+                    _dbContext.Users.Add(superAdmin);
                 }
 
                 _dbContext.SaveChanges();

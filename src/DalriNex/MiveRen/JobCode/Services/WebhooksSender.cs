@@ -40,11 +40,11 @@ namespace DalriNex.MiveRen.JobCode.Services
             foreach (var ev in events)
             {
                 _logger.LogInformation("Add webhook monitor for type {webhook}", ev.Value);
-                var m = ev.Key;
+                var eventInfo = ev.Key;
                 var type = ev.Value.WebhookType;
                 var dtoType = ev.Value.DtoType;
-                var handler = CreateEventHandler(m.EventHandlerType!, type, dtoType);
-                m.AddEventHandler(null, handler); // null for static events
+                var handler = CreateEventHandler(eventInfo.EventHandlerType!, type, dtoType);
+                eventInfo.AddEventHandler(null, handler); // null for static events
             }
 
             await Task.CompletedTask;

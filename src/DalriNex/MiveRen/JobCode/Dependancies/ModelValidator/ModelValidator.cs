@@ -14,10 +14,10 @@ namespace DalriNex.MiveRen.JobCode.Dependancies.ModelValidator
         /// </summary>
         public IEnumerable<string> Validate(object model)
         {
-            var v = new DataAnnotationsValidator.DataAnnotationsValidator();
+            var validator = new DataAnnotationsValidator.DataAnnotationsValidator();
             var validationResults = new List<ValidationResult>();
 
-            if (!v.TryValidateObjectRecursive(model, validationResults))
+            if (!validator.TryValidateObjectRecursive(model, validationResults))
             {
                 return validationResults.Select(r => string.Join(",", r.MemberNames) + ": " + (r.ErrorMessage ?? "Unknown error"));
             }

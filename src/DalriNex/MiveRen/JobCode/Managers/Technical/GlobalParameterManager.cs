@@ -247,31 +247,31 @@ namespace DalriNex.MiveRen.JobCode.Managers.Technical
 		/// <summary>
 		/// Returns false for a null value. It throws for a null or unknown type.
 		/// </summary>
-		protected bool CheckGlobalParameterValue(GlobalParameter.ValueType? Type, string Value)
+		protected bool CheckGlobalParameterValue(GlobalParameter.ValueType? type, string value)
         {
-            if (Value == null) return false;
-            if (!Type.HasValue) throw new JobException("Type cannot be null", JobException.TypeError.MODEL_ERROR);
+            if (value == null) return false;
+            if (!type.HasValue) throw new JobException("Type cannot be null", JobException.TypeError.MODEL_ERROR);
 
-            if(Type.HasValue)
+            if(type.HasValue)
             {
-                switch (Type)
+                switch (type)
                 {
                     case GlobalParameter.ValueType.BOOL:
-                        if (bool.TryParse(Value, out var _)) return true;
+                        if (bool.TryParse(value, out var _)) return true;
                         break;
                     case GlobalParameter.ValueType.NUMBER:
                         // Parsing uses the current culture, so "1,5" may pass or fail depending on
                         // the server locale. The double check already accepts every integer.
-                        if (int.TryParse(Value, out var _) ||
-                        double.TryParse(Value, out var _) ||
-                        decimal.TryParse(Value, out var _) ||
-                        float.TryParse(Value, out var _)) return true;
+                        if (int.TryParse(value, out var _) ||
+                        double.TryParse(value, out var _) ||
+                        decimal.TryParse(value, out var _) ||
+                        float.TryParse(value, out var _)) return true;
                         break;
                     case GlobalParameter.ValueType.STRING:
                     case GlobalParameter.ValueType.URL:
                         // STRING and URL only require some non-blank text. A URL's format is not
                         // checked.
-                        if (!string.IsNullOrWhiteSpace(Value)) return true;
+                        if (!string.IsNullOrWhiteSpace(value)) return true;
                         break;
                     default:
                         throw new JobException("Unknown or Invalid type", JobException.TypeError.MODEL_ERROR);

@@ -13,7 +13,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.Users
     public partial class PersonnalTokenManager
     {
         protected EvoDbContext _dbContext;
-        protected Microsoft.Extensions.Logging.ILogger<PersonnalTokenManager> _logger;
+        protected ILogger<PersonnalTokenManager> _logger;
 		protected ModelValidator _modelValidator;
 		protected IHash _hash;
 
@@ -36,7 +36,7 @@ namespace DalriNex.MiveRen.JobCode.Managers.Users
 			PersonnalTokenModifiedHandler?.Invoke(sender, args);
 		}
 
-		public PersonnalTokenManager(EvoDbContext dbContext, Microsoft.Extensions.Logging.ILogger<PersonnalTokenManager> logger, ModelValidator modelValidator, IHash hash)
+		public PersonnalTokenManager(EvoDbContext dbContext, ILogger<PersonnalTokenManager> logger, ModelValidator modelValidator, IHash hash)
 		{
             _dbContext = dbContext;
             _logger = logger;
