@@ -39,8 +39,8 @@ public class CheckToken
     {
         // Throws FormatException when the input is not valid base64, and a JSON parse error when
         // the decoded text is not JSON.
-        var jsonWord = Encoding.UTF8.GetString(Convert.FromBase64String(token));
-        return JObject.Parse(jsonWord).ToObject<CheckToken>();
+        var json = Encoding.UTF8.GetString(Convert.FromBase64String(token));
+        return JObject.Parse(json).ToObject<CheckToken>();
     }
     /// <summary>
     /// Vérifie si le jeton est encore valide.

@@ -92,7 +92,7 @@ public class SMTP_Sender : IEmail_Sender
             string mailUser = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SMTP_user);
             string mdp = _emailSettingsProvider.GetEmailSetting<string>(EmailSettingCode.SMTP_mdp);
 
-            using System.Net.Mail.SmtpClient client = new System.Net.Mail.SmtpClient()
+            using SmtpClient client = new SmtpClient()
             {
                 Host = smtpServer,
                 Port = port,

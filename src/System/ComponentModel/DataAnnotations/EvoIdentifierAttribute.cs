@@ -32,7 +32,7 @@ public sealed class EvoIdentifierAttribute : DataTypeAttribute
             return false;
 
         // caractères autorisées "-" et "_"
-        var regexNotValidChar = new Regex($"[^a-zA-Z0-9-_]{{1,}}");
+        var regexNotValidChar = new Regex("[^a-zA-Z0-9-_]{1,}");
 
         // Only in strict mode are ASCII letters, digits, "-" and "_" the sole characters allowed;
         // an empty string passes.

@@ -14,6 +14,6 @@ namespace DalriNex.MiveRen.JobCode.Models.Technical.GlobalParameter
 
         public string? Group { get; set; }
 
-        public UInt32 MinLevel { get; set; } = 0;
+        public uint MinLevel { get; set; } = 0;
     }
 }
